@@ -163,7 +163,7 @@ namespace Sylalix.Desktop.Host
                 return;
             }
 
-            Registry.SetValue(Path.Combine(registryKey.Name, RelativeSylalixDesktopRegistryKey), ClientVersionValueName,
+            Registry.SetValue($@"{registryKey.Name}\{RelativeSylalixDesktopRegistryKey}", ClientVersionValueName,
                 clientVersion);
         }
 
@@ -288,7 +288,7 @@ namespace Sylalix.Desktop.Host
 
             if (string.IsNullOrWhiteSpace(url) || string.IsNullOrWhiteSpace(token))
             {
-                var registryKey = Path.Combine(Registry.CurrentUser.Name, RelativeSylalixRegistryKey);
+                var registryKey = $@"{Registry.CurrentUser.Name}\{RelativeSylalixRegistryKey}";
                 Registry.SetValue(registryKey, UrlValueName, "https://localhost:44300/?subdomain=sylalix");
                 Registry.SetValue(registryKey, TokenValueName, "DEVELOPER_TOKEN_PLACEHOLDER");
             }
@@ -312,7 +312,7 @@ namespace Sylalix.Desktop.Host
                 return;
             }
 
-            var registryKey = Path.Combine(Registry.CurrentUser.Name, RelativeSylalixRegistryKey);
+            var registryKey = $@"{Registry.CurrentUser.Name}\{RelativeSylalixRegistryKey}";
             Registry.SetValue(registryKey, UrlValueName, machineSourceUrl);
             Registry.SetValue(registryKey, TokenValueName, machineToken);
         }
@@ -324,7 +324,7 @@ namespace Sylalix.Desktop.Host
 
         private static T GetCurrentUserRegistryValue<T>(string relativeKeyName, string valueName, T defaultValue = default(T))
         {
-            var fullKeyPath = Path.Combine(Registry.CurrentUser.Name, relativeKeyName);
+            var fullKeyPath = $@"{Registry.CurrentUser.Name}\{relativeKeyName}";
             var value = Registry.GetValue(fullKeyPath, valueName, defaultValue);
 
             return value != null ? (T)Convert.ChangeType(value, typeof(T)) : defaultValue;
@@ -332,7 +332,7 @@ namespace Sylalix.Desktop.Host
 
         private static T GetLocalMachineRegistryValue<T>(string relativeKeyName, string valueName, T defaultValue = default(T))
         {
-            var fullKeyPath = Path.Combine(Registry.LocalMachine.Name, relativeKeyName);
+            var fullKeyPath = $@"{Registry.LocalMachine.Name}\{relativeKeyName}";
             var value = Registry.GetValue(fullKeyPath, valueName, defaultValue);
 
             return value != null ? (T)Convert.ChangeType(value, typeof(T)) : defaultValue;
