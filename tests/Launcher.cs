@@ -63,7 +63,7 @@ namespace Sylalix.Desktop.Host.Tests
         }
 
         /// <summary>
-        /// Starts the stand-in server on a free port and points the user's Url and Token at it.
+        /// Starts the stand-in server on a free port of 127.0.0.1 and waits until it listens.
         /// </summary>
         public void StartServer(string version = "1.2.0", string lowestHostVersion = null)
         {
