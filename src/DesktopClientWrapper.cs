@@ -22,12 +22,21 @@ namespace Sylalix.Desktop.Host
 
             _appDomain = AppDomain.CreateDomain(DesktopClientNamespace, AppDomain.CurrentDomain.Evidence, appDomainSetup);
 
-            var localAssemblyFile = typeof(ProxyObject).Assembly.Location;
+            try
+            {
+                var localAssemblyFile = typeof(ProxyObject).Assembly.Location;
 
-            SignatureChecker.ValidateAssemblyTrusted(clientFileInfo.FullName);
+                SignatureChecker.ValidateAssemblyTrusted(clientFileInfo.FullName);
 
-            _proxyObject = (ProxyObject)_appDomain.CreateInstanceFromAndUnwrap(localAssemblyFile, typeof(ProxyObject).FullName);
-            _proxyObject.Load(clientFileInfo.Name);
+                _proxyObject = (ProxyObject)_appDomain.CreateInstanceFromAndUnwrap(localAssemblyFile, typeof(ProxyObject).FullName);
+                _proxyObject.Load(clientFileInfo.Name);
+            }
+            catch
+            {
+                // No wrapper is returned whose Dispose could unload the domain.
+                AppDomain.Unload(_appDomain);
+                throw;
+            }
         }
 
         public static DesktopClientWrapper Create(string version = null)

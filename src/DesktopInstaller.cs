@@ -57,7 +57,8 @@ namespace Sylalix.Desktop.Host
 
             Log.Information($"Sylalix Desktop Client update downloaded successfully. Extracting new version to: {destinationFolder}");
             // The version is recorded only after extraction succeeds. If extraction throws, the
-            // temp zip is kept and the version setting is left unchanged.
+            // temp zip is kept, the version setting is left unchanged and the partly extracted
+            // folder is removed, so a later run can extract the same version again.
             Directory.CreateDirectory(destinationFolder);
             try
             {
@@ -67,14 +68,14 @@ namespace Sylalix.Desktop.Host
             {
                 Log.Error(e, "Failed to extract client package. Please make sure nothing is interfering with your internet connection.");
                 Console.WriteLine(e);
+                Directory.Delete(destinationFolder, true);
                 throw;
             }
 
             Log.Information("Successfully extracted new Sylalix Desktop Client version.");
 
-            // Deletes the whole shared temp folder, not only this zip, which also clears leftovers
-            // from earlier failed runs.
-            Directory.Delete(tempClientFileInfo.DirectoryName, true);
+            // Deletes only this zip: another launcher may be downloading into the shared temp folder.
+            tempClientFileInfo.Delete();
             ApplicationSettings.SetDesktopClientVersion(targetVersion.Version);
             ApplicationSettings.ClearUpgradeRequired();
             Log.Information("Sylalix Desktop Client update finished.");

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -63,9 +64,10 @@ namespace Sylalix.Desktop.Host.Tests
         }
 
         /// <summary>
-        /// Starts the stand-in server on a free port of 127.0.0.1 and waits until it listens.
+        /// Starts the stand-in server on a free port of 127.0.0.1 and waits until it listens. It
+        /// serves the client dll zipped, or the given zip.
         /// </summary>
-        public void StartServer(string version = "1.2.0", string lowestHostVersion = null)
+        public void StartServer(string version = "1.2.0", string lowestHostVersion = null, string client = null)
         {
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
@@ -73,7 +75,7 @@ namespace Sylalix.Desktop.Host.Tests
             probe.Stop();
 
             var listening = new ManualResetEventSlim();
-            var args = new[] { Built("stubs/Sylalix.Server", "Sylalix.Server.exe"), Port.ToString(), "secret", version, ClientDll, lowestHostVersion };
+            var args = new[] { Built("stubs/Sylalix.Server", "Sylalix.Server.exe"), Port.ToString(), "secret", version, client ?? ClientDll, lowestHostVersion };
             _server = Start("mono", args.Where(a => a != null).ToArray());
             _server.OutputDataReceived += (sender, e) =>
             {
@@ -89,6 +91,24 @@ namespace Sylalix.Desktop.Host.Tests
             };
             _server.BeginOutputReadLine();
             Assert.True(listening.Wait(TimeSpan.FromSeconds(30)), "The stand-in server did not start.");
+        }
+
+        /// <summary>
+        /// Writes a zip in the test's own folder with an entry of each name, each holding the client
+        /// dll.
+        /// </summary>
+        public string Zip(params string[] names)
+        {
+            var zip = Path.Combine(_root, Guid.NewGuid().ToString("N") + ".zip");
+            using (var archive = ZipFile.Open(zip, ZipArchiveMode.Create))
+            {
+                foreach (var name in names)
+                {
+                    archive.CreateEntryFromFile(ClientDll, name);
+                }
+            }
+
+            return zip;
         }
 
         public void StopServer()

@@ -32,6 +32,25 @@ namespace Sylalix.Desktop.Host.Tests
         }
 
         [Fact]
+        public void AnExtractionThatFailsPartwayLeavesNothingThatStopsTheNextStart()
+        {
+            using (var launcher = new Launcher())
+            {
+                const string Resources = "Sylalix.Desktop.Client.Resources.dll";
+                launcher.StartServer(client: launcher.Zip(Resources, Resources, "Sylalix.Desktop.Client.dll"));
+                launcher.UseServer();
+                Assert.Equal(1, launcher.Run("/autostart").ExitCode);
+                launcher.StopServer();
+
+                launcher.StartServer(client: launcher.Zip(Resources, "Sylalix.Desktop.Client.dll"));
+                launcher.UseServer();
+                var result = launcher.Run("/autostart");
+                Assert.Equal(0, result.ExitCode);
+                Assert.Contains($"DesktopClient.Start(/autostart) from {ClientsFolder}/1.2.0", result.Output);
+            }
+        }
+
+        [Fact]
         public void OfflineStartRunsTheRecordedVersionOnlyWhenItIsOnDisk()
         {
             using (var launcher = new Launcher())

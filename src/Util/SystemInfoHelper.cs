@@ -14,12 +14,15 @@ namespace Sylalix.Desktop.Host.Util
         {
             try
             {
-                var searcher = new ManagementObjectSearcher("SELECT * FROM Win32_OperatingSystem");
-                var version = searcher.Get().Cast<ManagementObject>().FirstOrDefault()?.Properties["Version"].Value.ToString();
-
-                if ((Environment.OSVersion.Platform == PlatformID.Win32NT) && (!string.IsNullOrEmpty(version)))
+                using (var searcher = new ManagementObjectSearcher("SELECT * FROM Win32_OperatingSystem"))
+                using (var results = searcher.Get())
                 {
-                    return $"Windows NT {version}";
+                    var version = results.Cast<ManagementObject>().FirstOrDefault()?.Properties["Version"].Value.ToString();
+
+                    if ((Environment.OSVersion.Platform == PlatformID.Win32NT) && (!string.IsNullOrEmpty(version)))
+                    {
+                        return $"Windows NT {version}";
+                    }
                 }
             }
             catch

@@ -10,8 +10,9 @@ using System.Text;
 namespace Sylalix.Server
 {
     /// <summary>
-    /// Usage: Sylalix.Server.exe PORT TOKEN VERSION CLIENT_DLL [LOWEST_HOST_VERSION]. Listens on
-    /// 127.0.0.1 until it is stopped.
+    /// Usage: Sylalix.Server.exe PORT TOKEN VERSION CLIENT [LOWEST_HOST_VERSION]. CLIENT is the
+    /// client dll, which it zips, or a zip, which it serves as it is. Listens on 127.0.0.1 until it
+    /// is stopped.
     /// </summary>
     public static class Program
     {
@@ -21,7 +22,7 @@ namespace Sylalix.Server
             var token = args[1];
             var version = args[2];
             var lowestHostVersion = args.Length > 4 ? new Version(args[4]) : null;
-            var zip = PackClient(args[3]);
+            var zip = args[3].EndsWith(".zip") ? File.ReadAllBytes(args[3]) : PackClient(args[3]);
             var zipName = $"Sylalix.Desktop.Client.{version}.zip";
             var contentMd5 = Convert.ToBase64String(MD5.Create().ComputeHash(zip));
 
