@@ -64,11 +64,11 @@ namespace Sylalix.Desktop.Host
                 return "LocalAppData";
             }
 
-            var tempProgramFiles =
-                Path.Combine(Environment.GetFolderPath((Environment.SpecialFolder.ProgramFilesX86)),
+            var programFilesX86Folder =
+                Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86),
                     "Sylalix",
                     "Desktop");
-            if (desktopHostDir.StartsWith(tempProgramFiles))
+            if (desktopHostDir.StartsWith(programFilesX86Folder))
             {
                 return "ProgramFilesX86";
             }
@@ -248,9 +248,7 @@ namespace Sylalix.Desktop.Host
         /// <returns>The user identifier.</returns>        
         public static string GetUserId()
         {
-            var value = GetCurrentUserRegistryValue<string>(RelativeSylalixRegistryKey, UserIdValueName);
-
-            return value;
+            return GetCurrentUserRegistryValue<string>(RelativeSylalixRegistryKey, UserIdValueName);
         }
 
         /// <summary>
@@ -296,24 +294,24 @@ namespace Sylalix.Desktop.Host
 
         public static void CopyLocalMachineSettingsToUser()
         {
-            var userSourceUrl = GetCurrentUserRegistryValue<string>(RelativeSylalixRegistryKey, UrlValueName);
+            var userUrl = GetCurrentUserRegistryValue<string>(RelativeSylalixRegistryKey, UrlValueName);
             var userToken = GetCurrentUserRegistryValue<string>(RelativeSylalixRegistryKey, TokenValueName);
 
-            if (!string.IsNullOrWhiteSpace(userSourceUrl) || !string.IsNullOrWhiteSpace(userToken))
+            if (!string.IsNullOrWhiteSpace(userUrl) || !string.IsNullOrWhiteSpace(userToken))
             {
                 return;
             }
 
-            var machineSourceUrl = GetLocalMachineRegistryValue<string>(RelativeSylalixRegistryKey, UrlValueName);
+            var machineUrl = GetLocalMachineRegistryValue<string>(RelativeSylalixRegistryKey, UrlValueName);
             var machineToken = GetLocalMachineRegistryValue<string>(RelativeSylalixRegistryKey, TokenValueName);
 
-            if (string.IsNullOrWhiteSpace(machineSourceUrl) || string.IsNullOrWhiteSpace(machineToken))
+            if (string.IsNullOrWhiteSpace(machineUrl) || string.IsNullOrWhiteSpace(machineToken))
             {
                 return;
             }
 
             var registryKey = $@"{Registry.CurrentUser.Name}\{RelativeSylalixRegistryKey}";
-            Registry.SetValue(registryKey, UrlValueName, machineSourceUrl);
+            Registry.SetValue(registryKey, UrlValueName, machineUrl);
             Registry.SetValue(registryKey, TokenValueName, machineToken);
         }
 
