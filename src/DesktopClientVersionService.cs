@@ -57,9 +57,7 @@ namespace Sylalix.Desktop.Host
             using (var contentStream = await responseMessage.Content.ReadAsStreamAsync())
             {
                 var dataContractJsonSerializer = new DataContractJsonSerializer(typeof(DesktopClientVersion));
-                var desktopClientVersion = (DesktopClientVersion) dataContractJsonSerializer.ReadObject(contentStream);
-
-                return desktopClientVersion;
+                return (DesktopClientVersion) dataContractJsonSerializer.ReadObject(contentStream);
             }
         }
 
@@ -92,12 +90,12 @@ namespace Sylalix.Desktop.Host
 
         private Dictionary<Version, string> GetInstalledClientVersionDirectories()
         {
-            var startupLocalInstallationPathVersions = new Dictionary<Version, string>();
+            var versionDirectories = new Dictionary<Version, string>();
 
             var clientsFolderPath = ApplicationSettings.GetDesktopClientsFolderPath();
             if (!Directory.Exists(clientsFolderPath))
             {
-                return startupLocalInstallationPathVersions;
+                return versionDirectories;
             }
 
             var installedClientVersions = Directory.GetDirectories(clientsFolderPath)
@@ -112,13 +110,13 @@ namespace Sylalix.Desktop.Host
                 }
 
                 var version = ParseVersionNumber(installedClientVersion);
-                if (!startupLocalInstallationPathVersions.ContainsKey(version))
+                if (!versionDirectories.ContainsKey(version))
                 {
-                    startupLocalInstallationPathVersions.Add(version, installedClientVersion);
+                    versionDirectories.Add(version, installedClientVersion);
                 }
             }
 
-            return startupLocalInstallationPathVersions;
+            return versionDirectories;
         }
 
         private static async Task EnsureDesktopClientIsValid(HttpResponseMessage responseMessage)

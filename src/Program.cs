@@ -134,10 +134,10 @@ namespace Sylalix.Desktop.Host
             Log.Information("Running a force update.");
 
             var httpClient = HttpClientFactory.CreateHttpClient(true);
-            var sylalixApiService = new DesktopClientVersionService(httpClient);
+            var desktopClientVersionService = new DesktopClientVersionService(httpClient);
             var desktopInstaller = new DesktopInstaller(httpClient);
 
-            var targetDesktopClientVersion = await sylalixApiService.GetTargetDesktopClientVersion();
+            var targetDesktopClientVersion = await desktopClientVersionService.GetTargetDesktopClientVersion();
 
             await desktopInstaller.EnsureClientIsUpToDate(targetDesktopClientVersion);
 
@@ -154,7 +154,7 @@ namespace Sylalix.Desktop.Host
             do
             {
                 var httpClient = HttpClientFactory.CreateHttpClient(true);
-                var sylalixApiService = new DesktopClientVersionService(httpClient);
+                var desktopClientVersionService = new DesktopClientVersionService(httpClient);
                 var desktopInstaller = new DesktopInstaller(httpClient);
                 var existingClientVersion = ApplicationSettings.GetDesktopClientVersion();
 
@@ -167,7 +167,7 @@ namespace Sylalix.Desktop.Host
                 {
                     try
                     {
-                        var targetVersion = await sylalixApiService.GetTargetDesktopClientVersion();
+                        var targetVersion = await desktopClientVersionService.GetTargetDesktopClientVersion();
                         await desktopInstaller.EnsureClientIsUpToDate(targetVersion);
                     }
                     catch (SylalixOfflineException e)

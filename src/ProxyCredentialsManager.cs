@@ -29,7 +29,7 @@ namespace Sylalix.Desktop.Host
 
         private static Credential PromptForProxyCredentials()
         {
-            var generic = new VistaPrompt
+            var prompt = new VistaPrompt
             {
                 GenericCredentials = true,
                 ShowSaveCheckBox = true,
@@ -38,7 +38,7 @@ namespace Sylalix.Desktop.Host
                 Message = "Enter your credentials"
             };
 
-            if (generic.ShowDialog() == DialogResult.Cancel)
+            if (prompt.ShowDialog() == DialogResult.Cancel)
             {
                 // Cancelling is turned into an exception so the caller never receives empty
                 // credentials.
@@ -48,13 +48,13 @@ namespace Sylalix.Desktop.Host
             var credential = new Credential
             {
                 Target = ApplicationSettings.GetProxyCredentialManagerTarget(),
-                Username = generic.Username,
-                SecurePassword = generic.SecurePassword,
+                Username = prompt.Username,
+                SecurePassword = prompt.SecurePassword,
                 PersistanceType = PersistanceType.LocalComputer
             };
 
             // Credentials are still returned when not saved, so they work for this run only.
-            if (generic.SaveChecked)
+            if (prompt.SaveChecked)
             {
                 credential.Save();
             }
