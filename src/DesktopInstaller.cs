@@ -37,7 +37,7 @@ namespace Sylalix.Desktop.Host
             {
                 if (currentVersion == targetVersion.Version)
                 {
-                    Log.Information($"Sylalix Desktop Client is already up to date.");
+                    Log.Information("Sylalix Desktop Client is already up to date.");
                 }
                 else
                 {
@@ -113,7 +113,7 @@ namespace Sylalix.Desktop.Host
                 Log.Information("Downloading client from Url: {Url}.", downloadUrl.GetLeftPart(UriPartial.Path));
                 using (var fileStream = new FileStream(tempClientFileInfo.FullName, FileMode.Create))
                 {
-                    HttpResponseMessage responseMessage = await this._httpClient.GetStreamAsync(downloadUrl);
+                    HttpResponseMessage responseMessage = await _httpClient.GetStreamAsync(downloadUrl);
 
                     responseMessage.EnsureSuccessStatusCode();
                     await responseMessage.Content.CopyToAsync(fileStream);

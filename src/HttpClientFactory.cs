@@ -75,8 +75,7 @@ namespace Sylalix.Desktop.Host
                     UseProxy = true
                 };
 
-                var httpClient = new HttpClient(httpClientHandler);
-                return httpClient;
+                return new HttpClient(httpClientHandler);
             }
 
             private bool IsProxyException(Exception ex)
